@@ -16,4 +16,9 @@ namespace BRIRIBEX.Services
     {
         public bool Succeeded => StatisticsFound && PreferencesApplied && ProceduresApplied;
     }
+
+    /// <summary>
+    /// One step of DiagnosticsPackageService: Progress runs from 0 to 1, Message says what is being done.
+    /// </summary>
+    public sealed record DiagnosticsProgress(double Progress, string Message);
 }

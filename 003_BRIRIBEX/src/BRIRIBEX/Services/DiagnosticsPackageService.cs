@@ -8,7 +8,6 @@
  * outcome, including timeouts and launch failures, into a text file. The temporary folder is
  * removed after every run, whether it succeeds or fails.
  */
-using BRIRIBEX.MacNative;
 using System.Diagnostics;
 using System.IO.Compression;
 using System.Text;

@@ -67,6 +67,27 @@ internal static class TestEnvironment
     }
 
     /// <summary>
+    /// An application bundle in ~/Applications that the launcher accepts: it has a file in
+    /// Contents/MacOS.
+    /// </summary>
+    public static string CreateUserBundle(string bundleName)
+    {
+        var bundle = Path.Combine(Home, "Applications", bundleName);
+        Directory.CreateDirectory(Path.Combine(bundle, "Contents", "MacOS"));
+        File.WriteAllText(Path.Combine(bundle, "Contents", "MacOS", Path.GetFileNameWithoutExtension(bundleName)), string.Empty);
+        return bundle;
+    }
+
+    /// <summary>
+    /// Rewrites the installation record that install-suite.sh wrote.
+    /// </summary>
+    public static void EditInstallation(Func<string, string> edit)
+    {
+        var path = Path.Combine(SystemSupportRoot, "installation.json");
+        File.WriteAllText(path, edit(File.ReadAllText(path)));
+    }
+
+    /// <summary>
     /// The lines the open stand-in has written for this home folder.
     /// </summary>
     public static string OpenLog()

@@ -5,7 +5,8 @@
  * their pages, and raises the window's Created and Activated. Nothing is drawn: the screen is the
  * text of the visible named elements, and the user's clicks and typing are commands.
  *
- * Commands: show; tap NAME; tap NAME N (the button of item N of a collection view); type NAME TEXT;
+ * Commands: show; tap NAME (an unnamed button by its text); tap NAME N (the button of item N of a
+ * collection view); type NAME TEXT;
  * enter NAME; activate; wait N (seconds); quit. Tests use the same commands through Run.
  */
 using System.Globalization;
@@ -349,13 +350,24 @@ public sealed class MacHost : IDisposable
     /// </summary>
     private Element? FindShown(string name, out string? problem)
     {
-        var element = windows.Select(window => window.Page is null ? null : Find(window.Page, name)).FirstOrDefault(found => found is not null);
+        var element = windows.Select(window => window.Page is null ? null : Find(window.Page, name)).FirstOrDefault(found => found is not null)
+            ?? FindButtonByText(name);
         problem = element is null ? "No element named " + name + "."
             : !IsShown(element) ? name + " is not visible."
             : element is VisualElement { IsEnabled: false } ? name + " is disabled."
             : null;
         return problem is null ? element : null;
     }
+
+    /// <summary>
+    /// An unnamed button, such as a title bar's "?", is found by its text: first on the pages, then
+    /// in the title bars.
+    /// </summary>
+    private Button? FindButtonByText(string text) =>
+        windows.SelectMany(window => window.Page is null ? [] : Walk(window.Page, visibleOnly: true))
+            .Concat(windows.SelectMany(window => window.TitleBar is Element titleBar ? Walk(titleBar, visibleOnly: true) : []))
+            .OfType<Button>()
+            .FirstOrDefault(button => button.Text == text);
 
     private IEnumerable<string> DescribeWindows()
     {

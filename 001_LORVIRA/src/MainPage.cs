@@ -11,7 +11,6 @@
  */
 using System.Collections.ObjectModel;
 using System.Reflection;
-using LORVIRA.Controls;
 using LORVIRA.Localization;
 using LORVIRA.Models;
 using LORVIRA.Services;

@@ -1780,6 +1780,15 @@ public sealed class MacActivationService
     }
 
     /// <summary>
+    /// A user's code with the vendor code decoded from it; IbmCode is empty and CodeInformation
+    /// null when the code does not decode.
+    /// </summary>
+    private sealed record DecodedActivationCode(
+        string InputCode,
+        string IbmCode,
+        ElleVan.Models.CodeInformation? CodeInformation);
+
+    /// <summary>
     /// Immutable result of one tool run.
     /// </summary>
     private sealed record ProcessResult(
@@ -1801,3 +1810,8 @@ public sealed class MacActivationService
             .Trim();
     }
 }
+
+/// <summary>
+/// Outcome of an activation: whether it succeeded and the text shown on the summary step.
+/// </summary>
+public sealed record ActivationResult(bool Succeeded, string Summary);

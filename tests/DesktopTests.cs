@@ -22,6 +22,12 @@ public sealed class DesktopTests : IDisposable
 
     private MacHost Start() => host = MacHost.Start(typeof(PS_DESKTOP_FOR_MAC.AppDelegate));
 
+    private void Eventually(Func<bool> condition) => Assert.True(host!.WaitUntil(condition));
+
+    private void Shows(string name, string text) => Eventually(() => host!.Text(name)?.Contains(text) == true);
+
+    private void Opened(string line) => Eventually(() => TestEnvironment.OpenLog().Contains("open: " + line));
+
     [Fact]
     public void StartLabelsThePageInTheSettingsLanguageAndActivationReloadsIt()
     {
@@ -35,9 +41,8 @@ public sealed class DesktopTests : IDisposable
         Assert.Contains("MoreButton: WIĘCEJ", screen);
 
         TestEnvironment.WriteSettings(new { Language = "en" });
-        screen = host!.Run("activate");
-        Assert.Contains("MoreButton: MORE", screen);
-        Assert.Contains("PS IMAGO PRO is an analytics suite", screen);
+        Assert.Contains("MoreButton: MORE", host!.Run("activate"));
+        Shows("ProductInfoWebView", "PS IMAGO PRO is an analytics suite");
     }
 
     [Fact]
@@ -46,11 +51,11 @@ public sealed class DesktopTests : IDisposable
         var screen = Start().Screen();
         Assert.Contains("ProductInfoWebView: PS IMAGO PRO PS IMAGO PRO is an analytics suite", screen);
 
-        screen = host!.Run("tap QuaestioMenuItem");
-        Assert.Contains("PS QUAESTIO PRO is a solution for online surveys", screen);
+        host!.Run("tap QuaestioMenuItem");
+        Shows("ProductInfoWebView", "PS QUAESTIO PRO is a solution for online surveys");
 
         host.Run("tap MoreButton");
-        Assert.Contains("open: URL http://www.product-three.example", TestEnvironment.OpenLog());
+        Opened("URL http://www.product-three.example");
     }
 
     [Fact]
@@ -62,9 +67,9 @@ public sealed class DesktopTests : IDisposable
         {
             TestEnvironment.WriteSettings(new { Language = "pl" });
 
-            var screen = Start().Run("tap ClementineMenuItem");
+            Start().Run("tap ClementineMenuItem");
 
-            Assert.Contains("PS CLEMENTINE PRO is a data mining and predictive modelling solution.", screen);
+            Shows("ProductInfoWebView", "PS CLEMENTINE PRO is a data mining and predictive modelling solution.");
         }
         finally
         {
@@ -87,7 +92,7 @@ public sealed class DesktopTests : IDisposable
         host.Run("tap OpenStatisticsButton");
         screen = host.Run("tap LicenseRequiredOpenActivatorButton");
         Assert.DoesNotContain("LicenseRequiredBodyLabel", screen);
-        Assert.Contains("open: application " + activator, TestEnvironment.OpenLog());
+        Opened("application " + activator);
         Assert.DoesNotContain("IBM SPSS Statistics.app", TestEnvironment.OpenLog());
     }
 
@@ -100,8 +105,8 @@ public sealed class DesktopTests : IDisposable
         Start().Run("tap OpenManualButton");
 
         var copy = Path.Combine(TestEnvironment.Home, "Library", "Caches", "PS Desktop", "Manuals", "PS_IMAGO_PRO_user_manual_PL.pdf");
+        Opened("file " + copy);
         Assert.StartsWith("%PDF", File.ReadAllText(copy));
-        Assert.Contains("open: file " + copy, TestEnvironment.OpenLog());
     }
 
     [Fact]
@@ -114,6 +119,7 @@ public sealed class DesktopTests : IDisposable
 
         Start().Run("tap OpenManualButton");
 
+        Opened("file " + manual);
         Assert.Equal("open: file " + manual, TestEnvironment.OpenLog().Trim());
     }
 
@@ -126,7 +132,7 @@ public sealed class DesktopTests : IDisposable
 
         TestEnvironment.WriteSettings(new { ImagoLanguage = "pl", TutorialUrlPl = "https://tutorial.example/pl" });
         Start().Run("tap OpenTutorialButton");
-        Assert.Contains("open: URL https://tutorial.example/pl", TestEnvironment.OpenLog());
+        Opened("URL https://tutorial.example/pl");
     }
 
     [Fact]
@@ -137,7 +143,7 @@ public sealed class DesktopTests : IDisposable
 
         Start().Run("tap OpenTutorialButton");
 
-        Assert.Contains("open: URL https://tutorial.example/", TestEnvironment.OpenLog());
+        Opened("URL https://tutorial.example/");
     }
 
     [Fact]
@@ -180,10 +186,10 @@ public sealed class DesktopTests : IDisposable
 
         host.Run("tap SolutionLanguageSelector");
         host.Run("tap PolishLanguageOption");
-        var screen = host.Run("tap SettingsSaveButton");
+        host.Run("tap SettingsSaveButton");
 
-        Assert.Contains("MessageBodyLabel: Język IBM SPSS Statistics został zmieniony.", screen);
-        Assert.Contains("ImagoSettingsButton: USTAWIENIA", screen);
+        Shows("MessageBodyLabel", "Język IBM SPSS Statistics został zmieniony.");
+        Assert.Equal("ImagoSettingsButton: USTAWIENIA", host.Text("ImagoSettingsButton"));
         Assert.True(File.Exists(Path.Combine(MacPaths.SpssEnhancedCustomDialogsDirectory, "ps_placeholder_procedure.spd")));
         Assert.Contains("<string>pl</string>", File.ReadAllText(Path.Combine(MacPaths.UserPreferencesDirectory, "com.ibm.spss.plist")));
         var settings = new ConfigurationService().Load();
@@ -219,9 +225,9 @@ public sealed class DesktopTests : IDisposable
             Start().Run("tap ImagoSettingsButton");
             host!.Run("tap SolutionLanguageSelector");
             host.Run("tap PolishLanguageOption");
-            var screen = host.Run("tap SettingsSaveButton");
+            host.Run("tap SettingsSaveButton");
 
-            Assert.Contains("MessageBodyLabel: Close IBM SPSS Statistics before you change its language.", screen);
+            Shows("MessageBodyLabel", "Close IBM SPSS Statistics before you change its language.");
             Assert.False(File.Exists(MacPaths.ConfigurationFile));
             Assert.False(Directory.Exists(MacPaths.SpssEnhancedCustomDialogsDirectory));
         }
@@ -240,9 +246,9 @@ public sealed class DesktopTests : IDisposable
         host.Run("tap PolishLanguageOption");
         TestEnvironment.RemoveSuite();
 
-        var screen = host.Run("tap SettingsSaveButton");
+        host.Run("tap SettingsSaveButton");
 
-        Assert.Contains("MessageBodyLabel: IBM SPSS Statistics was not found, so its language was not changed.", screen);
+        Shows("MessageBodyLabel", "IBM SPSS Statistics was not found, so its language was not changed.");
         Assert.False(File.Exists(MacPaths.ConfigurationFile));
     }
 
@@ -260,8 +266,8 @@ public sealed class DesktopTests : IDisposable
         host.Run("tap ActivatorInfoOkButton");
         host.Run("tap ActivateLicenseButton");
         host.Run("tap OpenTechInfoButton");
-        Assert.Contains("open: application " + activator, TestEnvironment.OpenLog());
-        Assert.Contains("open: application " + techInfo, TestEnvironment.OpenLog());
+        Opened("application " + activator);
+        Opened("application " + techInfo);
     }
 
     [Fact]

@@ -19,6 +19,8 @@ public sealed class TechInfoTests : IDisposable
 
     private MacHost Start() => host = MacHost.Start(typeof(PS_LOGGER_FOR_MAC.AppDelegate));
 
+    private void Eventually(Func<bool> condition) => Assert.True(host!.WaitUntil(condition));
+
     [Fact]
     public void StartShowsTheCaptionsAndHelpOfTheConfiguredLanguage()
     {
@@ -29,7 +31,7 @@ public sealed class TechInfoTests : IDisposable
         Assert.Contains("Window: PS TECHINFO", screen);
         Assert.Contains("GenerateButton: WYGENERUJ PLIK", screen);
         Assert.Matches(@"VersionLabel: ver\. \d+\.\d+", screen);
-        Assert.Contains("PS TechInfo zbiera informacje", host!.Text("HelpView"));
+        Eventually(() => host!.Text("HelpView")!.Contains("PS TechInfo zbiera informacje"));
         Assert.Contains("Application started.", TestEnvironment.ReadLog("PS TechInfo"));
     }
 
@@ -40,11 +42,11 @@ public sealed class TechInfoTests : IDisposable
         Assert.Equal("GenerateButton: GENERATE FILE", host!.Text("GenerateButton"));
 
         TestEnvironment.WriteSettings(new { Language = "pl" });
-        Assert.True(host.WaitUntil(() => host.Text("HelpView")!.Contains("PS TechInfo zbiera informacje")));
+        Eventually(() => host.Text("HelpView")!.Contains("PS TechInfo zbiera informacje"));
         Assert.Equal("SupportButton: OTWÓRZ ZGŁOSZENIE", host.Text("SupportButton"));
 
         TestEnvironment.WriteSettings(new { Language = "en" });
-        Assert.True(host.WaitUntil(() => host.Text("SupportButton") == "SupportButton: OPEN A CASE"));
+        Eventually(() => host.Text("SupportButton") == "SupportButton: OPEN A CASE");
         Assert.Contains("PS TechInfo gathers what our technical support needs", host.Text("HelpView"));
     }
 
@@ -55,7 +57,7 @@ public sealed class TechInfoTests : IDisposable
 
         Start().Run("tap SupportButton");
 
-        Assert.Contains("open: URL https://support.example/case", TestEnvironment.OpenLog());
+        Eventually(() => TestEnvironment.OpenLog().Contains("open: URL https://support.example/case"));
     }
 
     [Fact]
@@ -63,9 +65,9 @@ public sealed class TechInfoTests : IDisposable
     {
         TestEnvironment.WriteSettings(new { SupportUrl = "/no/such/support.html" });
 
-        var screen = Start().Run("tap SupportButton");
+        Start().Run("tap SupportButton");
 
-        Assert.Contains("ALERT Error: The file /no/such/support.html does not exist.", screen);
+        Eventually(() => host!.Alerts.Contains("ALERT Error: The file /no/such/support.html does not exist."));
         var entries = host!.Invoke(() => host.Find<CollectionView>("LogCollection").ItemsSource.Cast<string>().ToList());
         Assert.Contains(entries, entry => entry.EndsWith("Error: The file /no/such/support.html does not exist."));
     }
@@ -73,11 +75,11 @@ public sealed class TechInfoTests : IDisposable
     [Fact]
     public void GenerateFileBuildsThePackageInDownloadsAndShowsItsPath()
     {
-        var screen = Start().Run("tap GenerateButton");
+        Start().Run("tap GenerateButton");
         var zipPath = Path.Combine(TestEnvironment.Home, "Downloads", "PS_LOG.zip");
-        Assert.True(host!.WaitUntil(() => host.Text("PackagePathLabel") == "PackagePathLabel: " + zipPath));
+        Eventually(() => host!.Text("PackagePathLabel") == "PackagePathLabel: " + zipPath);
 
-        screen = host.Screen();
+        var screen = host.Screen();
         Assert.Contains("PackageProgress: 1.00", screen);
         Assert.Contains("Gathering system information...", screen);
         using var zip = ZipFile.OpenRead(zipPath);
@@ -94,9 +96,9 @@ public sealed class TechInfoTests : IDisposable
     {
         File.WriteAllText(Path.Combine(TestEnvironment.Home, "Downloads"), "a file where the folder belongs");
 
-        var screen = Start().Run("tap GenerateButton");
+        Start().Run("tap GenerateButton");
 
-        Assert.Contains("ALERT Error:", screen);
+        Eventually(() => host!.Alerts.Any(alert => alert.StartsWith("ALERT Error:")));
         Assert.Null(host!.Text("PackagePathLabel"));
         Assert.False(File.Exists(Path.Combine(TestEnvironment.Home, "Downloads", "PS_LOG.zip")));
     }
@@ -105,12 +107,12 @@ public sealed class TechInfoTests : IDisposable
     public void ShowInFinderRevealsTheGeneratedPackage()
     {
         Start().Run("tap GenerateButton");
-        Assert.True(host!.WaitUntil(() => host.Text("RevealPackageButton") is not null));
+        Eventually(() => host!.Text("RevealPackageButton") is not null);
 
         host.Run("tap RevealPackageButton");
 
         var zipPath = Path.Combine(TestEnvironment.Home, "Downloads", "PS_LOG.zip");
-        Assert.Contains("open: reveal in Finder " + zipPath, TestEnvironment.OpenLog());
+        Eventually(() => TestEnvironment.OpenLog().Contains("open: reveal in Finder " + zipPath));
     }
 
     [Fact]

@@ -150,6 +150,9 @@ public sealed class LibraryTests : IDisposable
         Assert.Equal(("IBM SPSS Statistics", "PS Imago Pro", "Single"), (statistics.ProductName, statistics.SolutionName, statistics.LicenseType));
         Assert.EndsWith("IBM SPSS Statistics.app", statistics.AppBundlePath);
         Assert.Equal(5, catalog.GetInstalledProducts().Count);
+
+        File.Delete(SystemInstallationFile);
+        Assert.Equal(statistics.AppBundlePath, catalog.FindInstalledProduct("IBM SPSS Statistics")!.AppBundlePath);
     }
 
     [Theory]

@@ -165,7 +165,7 @@ public sealed class ProductCatalogService
 		{
 			"ibmspssstatistics" => new []
 			{
-				"/Applications/Contoso Analytics/PS IMAGO PRO/11/IBM SPSS Statistics/IBM SPSS Statistics.app",
+				"/Applications/RalriNex/PS IMAGO PRO/11/IBM SPSS Statistics/IBM SPSS Statistics.app",
 				"/Applications/IBM SPSS Statistics/IBM SPSS Statistics.app",
 				"/Applications/IBM SPSS Statistics/Statistics.app",
 				"/Applications/IBM SPSS Statistics.app",

@@ -58,6 +58,13 @@ internal static class TestEnvironment
             if (Directory.Exists(path))
                 Directory.Delete(path, recursive: true);
         }
+
+        // Off macOS these folders exist only because a test made them.
+        foreach (var parent in new[] { "/Applications", "/Library/Application Support", "/Library" })
+        {
+            if (Directory.Exists(parent) && !Directory.EnumerateFileSystemEntries(parent).Any())
+                Directory.Delete(parent);
+        }
     }
 
     public static void WriteSettings(object settings)

@@ -163,7 +163,7 @@ public sealed class MacHost : IDisposable
     {
         var page = windows.FirstOrDefault()?.Page;
         var element = page is null ? null : Find(page, name);
-        return element is null || !IsShown(element) ? null : string.Join(Environment.NewLine, Describe(element));
+        return element is null || !IsShown(element) ? null : string.Join(Environment.NewLine, Describe(element, name));
     });
 
     /// <summary>
@@ -379,9 +379,9 @@ public sealed class MacHost : IDisposable
             var names = Names(window.Page);
             foreach (var element in Walk(window.Page, visibleOnly: true))
             {
-                if (names.TryGetValue(element, out _))
+                if (names.TryGetValue(element, out var name))
                 {
-                    foreach (var line in Describe(element))
+                    foreach (var line in Describe(element, name))
                         yield return line;
                 }
             }
@@ -392,9 +392,8 @@ public sealed class MacHost : IDisposable
     /// One line for an element of a kind a user reads; the items of a collection view give one
     /// line each, built from the texts of the item's template.
     /// </summary>
-    private IEnumerable<string> Describe(Element element)
+    private static IEnumerable<string> Describe(Element element, string name)
     {
-        var name = Names(FindPage(element)).GetValueOrDefault(element) ?? element.GetType().Name;
         var label = element is VisualElement { IsEnabled: false } ? name + " [disabled]" : name;
         switch (element)
         {
@@ -482,14 +481,6 @@ public sealed class MacHost : IDisposable
 
     private static Element? Find(Page page, string name) =>
         Names(page).FirstOrDefault(pair => pair.Value == name).Key;
-
-    private static Page FindPage(Element element)
-    {
-        var current = element;
-        while (current is not Page && current.Parent is not null)
-            current = current.Parent;
-        return current as Page ?? new ContentPage();
-    }
 
     /// <summary>
     /// The page's x:Name elements are the element fields of its class.

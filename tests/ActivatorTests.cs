@@ -83,9 +83,14 @@ public sealed class ActivatorTests : IDisposable
         Assert.Contains("BackButton: Back", screen);
         Assert.Contains("CancelButton: Cancel", screen);
         screen = host.Run("tap LicenseFileOption");
-        Assert.Contains("CodeActivationDot: ●", screen);
-        Assert.DoesNotContain("LicenseFileDot", screen);
+        Assert.Contains("LicenseFileDot: ●", screen);
+        Assert.DoesNotContain("CodeActivationDot", screen);
 
+        Assert.Contains("LicenseFileHeaderLabel", host.Run("tap NextButton"));
+        Assert.Contains("ALERT Error: Choose a licence file first.", host.Run("tap NextButton"));
+        Assert.Contains("AuthorizationHeaderLabel", host.Run("tap BackButton"));
+
+        Assert.Contains("CodeActivationDot: ●", host.Run("tap GetLicenseNowOption"));
         screen = host.Run("tap NextButton");
         Assert.Contains("InsertCodesHeaderLabel", screen);
         Assert.DoesNotContain("CloseButton", screen);

@@ -23,7 +23,7 @@ namespace LORVIRA;
 public partial class MainPage : ContentPage
 {
     /// <summary>
-    /// Steps in wizard order; OnBackClicked maps each step back to its predecessor.
+    /// Steps in wizard order; OnBackClicked maps each step back to the step that leads to it.
     /// </summary>
     private enum WizardStep
     {
@@ -299,10 +299,13 @@ public partial class MainPage : ContentPage
                 ShowStep(WizardStep.AuthorizationMethod);
                 break;
 
+            case WizardStep.AuthorizationMethod when selectedActivationMethod == ActivationMethod.LicenseFile:
+                ShowStep(WizardStep.LicenseFile);
+                break;
+
             // Leaving for the codes step deletes any cached licence copy and clears its entry, so
             // no earlier file selection is carried forward.
             case WizardStep.AuthorizationMethod:
-                selectedActivationMethod = ActivationMethod.ActivationCodes;
                 CleanupSelectedLicenseFile();
                 LicenseFileEntry.Text = string.Empty;
                 ShowStep(WizardStep.ActivationCodes);
@@ -320,7 +323,7 @@ public partial class MainPage : ContentPage
 
     private void OnActivationMethodTapped(object? sender, TappedEventArgs e)
     {
-        selectedActivationMethod = ActivationMethod.ActivationCodes;
+        selectedActivationMethod = sender == LicenseFileOption ? ActivationMethod.LicenseFile : ActivationMethod.ActivationCodes;
         UpdateActivationMethodVisuals();
     }
 
@@ -349,7 +352,7 @@ public partial class MainPage : ContentPage
         {
             WizardStep.AuthorizationMethod => WizardStep.LicenseStatus,
             WizardStep.ActivationCodes => WizardStep.AuthorizationMethod,
-            WizardStep.LicenseFile => WizardStep.ActivationCodes,
+            WizardStep.LicenseFile => WizardStep.AuthorizationMethod,
             _ => WizardStep.LicenseStatus
         };
         ShowStep(target);

@@ -1660,8 +1660,8 @@ public sealed class MacActivationService
 
     /// <summary>
     /// Starts a process with redirected output, waits for it within the timeout, and returns its
-    /// exit code and both output streams. Caller cancellation propagates as
-    /// OperationCanceledException. A timeout instead kills the process tree and returns exit code
+    /// exit code and both output streams. Caller cancellation kills the process tree and propagates
+    /// as OperationCanceledException. A timeout instead kills the process tree and returns exit code
     /// -2, with a timeout notice placed before any error text.
     /// </summary>
     private static async Task<ProcessResult> RunProcessAsync(
@@ -1750,6 +1750,21 @@ public sealed class MacActivationService
                 -2,
                 output,
                 $"Activation command timed out after {timeout.TotalSeconds:0} seconds.{Environment.NewLine}{error}");
+        }
+        catch (OperationCanceledException)
+        {
+            // The caller's cancel kills the process tree too, so the tool cannot go on activating
+            // after the code is reported as failed.
+            try
+            {
+                process.Kill(entireProcessTree: true);
+            }
+            catch
+            {
+                // The process can exit while the cancel is being handled.
+            }
+
+            throw;
         }
 
         // The exit code is read only after the wait has completed, when it is available.

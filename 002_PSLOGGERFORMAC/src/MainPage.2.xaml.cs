@@ -161,8 +161,9 @@ public partial class MainPage : ContentPage
             if (view is null) continue;
             view.IsEnabled = enabled;
             view.Opacity = enabled ? 1 : 0.65;
-            if (view is Button button && dimmed is not null) button.TextColor = dimmed;
-            if (view is Label label && dimmed is not null) label.TextColor = dimmed;
+            // Re-enabling clears the grey, so the style's or the default text colour shows again.
+            if (view is Button button) { if (dimmed is null) button.ClearValue(Button.TextColorProperty); else button.TextColor = dimmed; }
+            if (view is Label label) { if (dimmed is null) label.ClearValue(Label.TextColorProperty); else label.TextColor = dimmed; }
         }
     }
 

@@ -140,9 +140,15 @@ public partial class MainPage : ContentPage
         }
 
         // Takes the pending token atomically and cancels it; the delay task that owns it disposes
-        // it in its finally block.
+        // it in its finally block, which may already have run.
         CancellationTokenSource? debounce = Interlocked.Exchange(ref languageRefreshDebounce, null);
-        debounce?.Cancel();
+        try
+        {
+            debounce?.Cancel();
+        }
+        catch (ObjectDisposedException)
+        {
+        }
     }
 
     void OnConfigurationChanged(object? sender, FileSystemEventArgs e) => QueueLanguageRefresh();
@@ -163,7 +169,14 @@ public partial class MainPage : ContentPage
 
         var debounce = new CancellationTokenSource();
         CancellationTokenSource? previous = Interlocked.Exchange(ref languageRefreshDebounce, debounce);
-        previous?.Cancel();
+        try
+        {
+            previous?.Cancel();
+        }
+        catch (ObjectDisposedException)
+        {
+            // Its delay has just finished and disposed it, so there is nothing left to cancel.
+        }
         // Fire-and-forget; the task handles its own cancellation and errors.
         _ = RefreshLanguageAfterDelayAsync(debounce);
     }
@@ -383,7 +396,7 @@ public partial class MainPage : ContentPage
 
             if (hasPendingLanguageRefresh)
             {
-                await RefreshLanguageAsync();
+                await RefreshLanguageSafelyAsync();
             }
         }
     }

@@ -244,7 +244,7 @@ public sealed class DesktopTests : IDisposable
         Start().Run("tap ImagoSettingsButton");
         host!.Run("tap SolutionLanguageSelector");
         host.Run("tap PolishLanguageOption");
-        TestEnvironment.RemoveSuite();
+        Directory.Delete(TestEnvironment.SuiteRoot + "/PS IMAGO PRO/11/IBM SPSS Statistics/IBM SPSS Statistics.app", recursive: true);
 
         host.Run("tap SettingsSaveButton");
 

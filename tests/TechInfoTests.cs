@@ -15,7 +15,11 @@ public sealed class TechInfoTests : IDisposable
 
     public TechInfoTests() => TestEnvironment.Reset();
 
-    public void Dispose() => host?.Dispose();
+    public void Dispose()
+    {
+        host?.Dispose();
+        TestEnvironment.RemoveSuite();
+    }
 
     private MacHost Start() => host = MacHost.Start(typeof(PS_LOGGER_FOR_MAC.AppDelegate));
 
@@ -75,6 +79,9 @@ public sealed class TechInfoTests : IDisposable
     [Fact]
     public void GenerateFileBuildsThePackageInDownloadsAndShowsItsPath()
     {
+        Directory.CreateDirectory(TestEnvironment.SystemSupportRoot);
+        File.WriteAllText(Path.Combine(TestEnvironment.SystemSupportRoot, "RalriNex.txt"), "Installed by the suite.");
+
         Start().Run("tap GenerateButton");
         var zipPath = Path.Combine(TestEnvironment.Home, "Downloads", "PS_LOG.zip");
         Eventually(() => host!.Text("PackagePathLabel") == "PackagePathLabel: " + zipPath);
@@ -86,6 +93,8 @@ public sealed class TechInfoTests : IDisposable
         var entries = zip.Entries.Select(entry => entry.FullName).ToList();
         Assert.Contains("PS_TECHINFO/Registry/RalriNex.txt", entries);
         Assert.Contains("PS_TECHINFO/Registry/license-information.txt", entries);
+        Assert.StartsWith("RalriNex installation and activation information", new StreamReader(zip.GetEntry("PS_TECHINFO/Registry/RalriNex.txt")!.Open()).ReadToEnd());
+        Assert.Equal("Installed by the suite.", new StreamReader(zip.GetEntry("PS_TECHINFO/Registry/System/RalriNex.txt")!.Open()).ReadToEnd());
         var swVers = new StreamReader(zip.GetEntry("PS_TECHINFO/System_info/sw_vers.txt")!.Open()).ReadToEnd();
         Assert.Contains("Exit code: -1", swVers);
         Assert.Contains("Command not found: /usr/bin/sw_vers", swVers);

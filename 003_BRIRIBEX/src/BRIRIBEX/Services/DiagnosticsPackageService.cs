@@ -369,6 +369,12 @@ public sealed class DiagnosticsPackageService
                 string destinationName = recurse
                     ? Path.GetRelativePath(root, source)
                     : Path.GetFileName(source);
+                // The summary written before this keeps its name; a system file of that name goes
+                // into System beside it.
+                if (destinationName.Equals("RalriNex.txt", StringComparison.OrdinalIgnoreCase))
+                {
+                    destinationName = Path.Combine("System", destinationName);
+                }
 
                 if (CopyFileIfEligible(
                     source,
@@ -886,6 +892,20 @@ public sealed class DiagnosticsPackageService
                 -2,
                 timedOutOutput,
                 $"Command timed out after {timeout.TotalSeconds:0} seconds.{Environment.NewLine}{timedOutError}");
+        }
+        catch (OperationCanceledException)
+        {
+            // The caller's cancel ends the tool too, so it does not run on after the package run.
+            try
+            {
+                process.Kill(entireProcessTree: true);
+            }
+            catch
+            {
+                // The process may have exited concurrently with the cancel.
+            }
+
+            throw;
         }
 
         // ExitCode is read only after the wait completed, when the process is known to have

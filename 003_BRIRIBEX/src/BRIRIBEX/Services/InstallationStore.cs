@@ -192,7 +192,7 @@ public sealed class InstallationStore
         return normalized switch
         {
             "pstechinfo" or "pslogger" or "psloggerformac" => "pstechinfo",
-            "psaktywator" or "ellevan" or "pslicenseactivator" => "ellevan",
+            "psactivator" or "psaktywator" or "ellevan" or "pslicenseactivator" => "ellevan",
             "psdesktop" or "psdesktopformac" => "psdesktop",
             _ => normalized,
         };

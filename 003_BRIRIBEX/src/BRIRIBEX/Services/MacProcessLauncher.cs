@@ -453,7 +453,8 @@ public sealed class MacProcessLauncher
 			startInfo.ArgumentList.Add(argument);
 		}
 
-		_ = Process.Start(startInfo);
+		// Disposing releases only the handle; the started program keeps running.
+		Process.Start(startInfo)?.Dispose();
 		return Task.CompletedTask;
 	}
 

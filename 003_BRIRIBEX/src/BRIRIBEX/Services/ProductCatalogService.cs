@@ -128,8 +128,8 @@ public sealed class ProductCatalogService
 	}
 
 	/// <summary>
-	/// The last check passes whenever the containing directory exists, so an entry counts as
-	/// available when its folder exists.
+	/// The containing directory counts only for an entry without a bundle path, so a configured
+	/// bundle that was deleted is not available even though its folder exists.
 	/// </summary>
 	private static bool IsAvailable(ProductInfo? product)
 	{
@@ -150,7 +150,8 @@ public sealed class ProductCatalogService
 			return true;
 		}
 
-		return !string.IsNullOrWhiteSpace(product.Directory)
+		return string.IsNullOrWhiteSpace(product.AppBundlePath)
+			&& !string.IsNullOrWhiteSpace(product.Directory)
 			&& Directory.Exists(product.Directory);
 	}
 

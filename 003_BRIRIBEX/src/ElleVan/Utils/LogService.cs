@@ -7,7 +7,7 @@ namespace ElleVan.Utils
 	{
 		public static void AddLog(string message)
 		{
-			ApplicationLogService.Write("PS Activator", "The activation code parser reported an error.", null);
+			ApplicationLogService.Write("PS Activator", message, null);
 		}
 
 		public static void AddLog(Exception exception)

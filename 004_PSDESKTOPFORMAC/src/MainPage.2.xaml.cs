@@ -359,6 +359,7 @@ public partial class MainPage : ContentPage
         this.ImagoInfoOverlay.IsVisible = false;
         this.ProductInfoPanel.IsVisible = false;
         this.SettingsOverlay.IsVisible = false;
+        this.ShowPanel(this.GetDefaultPanel());
     }
 
     [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
@@ -552,6 +553,7 @@ public partial class MainPage : ContentPage
         this.ActivatorInfoOverlay.IsVisible = false;
         this.ProductInfoPanel.IsVisible = false;
         this.SettingsOverlay.IsVisible = false;
+        this.ShowPanel(this.GetDefaultPanel());
     }
 
     /// <summary>

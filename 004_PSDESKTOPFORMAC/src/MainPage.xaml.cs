@@ -267,7 +267,13 @@ public partial class MainPage : ContentPage
         // Exchange takes the pending source atomically, because a watcher thread may be replacing
         // it at the same moment.
         var debounce = Interlocked.Exchange(ref licenseRefreshDebounce, null);
-        debounce?.Cancel();
+        try
+        {
+            debounce?.Cancel();
+        }
+        catch (ObjectDisposedException)
+        {
+        }
         debounce?.Dispose();
         isLicenseMonitoringActive = false;
     }
@@ -291,7 +297,14 @@ public partial class MainPage : ContentPage
     {
         var source = new CancellationTokenSource();
         var previous = Interlocked.Exchange(ref licenseRefreshDebounce, source);
-        previous?.Cancel();
+        try
+        {
+            previous?.Cancel();
+        }
+        catch (ObjectDisposedException)
+        {
+            // Its refresh has just finished and disposed it, so there is nothing left to cancel.
+        }
         previous?.Dispose();
         _ = RefreshLicenseAfterDelayAsync(source);
     }

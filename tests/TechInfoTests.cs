@@ -91,11 +91,12 @@ public sealed class TechInfoTests : IDisposable
         Assert.Contains("Gathering system information...", screen);
         using var zip = ZipFile.OpenRead(zipPath);
         var entries = zip.Entries.Select(entry => entry.FullName).ToList();
+        string Read(string entry) => new StreamReader(zip.GetEntry("PS_TECHINFO/" + entry)!.Open()).ReadToEnd();
         Assert.Contains("PS_TECHINFO/Registry/RalriNex.txt", entries);
         Assert.Contains("PS_TECHINFO/Registry/license-information.txt", entries);
-        Assert.StartsWith("RalriNex installation and activation information", new StreamReader(zip.GetEntry("PS_TECHINFO/Registry/RalriNex.txt")!.Open()).ReadToEnd());
-        Assert.Equal("Installed by the suite.", new StreamReader(zip.GetEntry("PS_TECHINFO/Registry/System/RalriNex.txt")!.Open()).ReadToEnd());
-        var swVers = new StreamReader(zip.GetEntry("PS_TECHINFO/System_info/sw_vers.txt")!.Open()).ReadToEnd();
+        Assert.StartsWith("RalriNex installation and activation information", Read("Registry/RalriNex.txt"));
+        Assert.Equal("Installed by the suite.", Read("Registry/System/RalriNex.txt"));
+        var swVers = Read("System_info/sw_vers.txt");
         Assert.Contains("Exit code: -1", swVers);
         Assert.Contains("Command not found: /usr/bin/sw_vers", swVers);
     }

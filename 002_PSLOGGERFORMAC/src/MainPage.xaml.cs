@@ -139,16 +139,11 @@ public partial class MainPage : ContentPage
             configurationWatcher = null;
         }
 
-        // Takes the pending token atomically and cancels it; the delay task that owns it disposes
-        // it in its finally block, which may already have run.
+        // Takes the pending token atomically, cancels it and disposes it; a token taken out of the
+        // field belongs to whoever took it, so its delay task no longer disposes it.
         CancellationTokenSource? debounce = Interlocked.Exchange(ref languageRefreshDebounce, null);
-        try
-        {
-            debounce?.Cancel();
-        }
-        catch (ObjectDisposedException)
-        {
-        }
+        debounce?.Cancel();
+        debounce?.Dispose();
     }
 
     void OnConfigurationChanged(object? sender, FileSystemEventArgs e) => QueueLanguageRefresh();
@@ -169,14 +164,8 @@ public partial class MainPage : ContentPage
 
         var debounce = new CancellationTokenSource();
         CancellationTokenSource? previous = Interlocked.Exchange(ref languageRefreshDebounce, debounce);
-        try
-        {
-            previous?.Cancel();
-        }
-        catch (ObjectDisposedException)
-        {
-            // Its delay has just finished and disposed it, so there is nothing left to cancel.
-        }
+        previous?.Cancel();
+        previous?.Dispose();
         // Fire-and-forget; the task handles its own cancellation and errors.
         _ = RefreshLanguageAfterDelayAsync(debounce);
     }
@@ -203,9 +192,11 @@ public partial class MainPage : ContentPage
         finally
         {
             // Clears the field only if it still holds this token, leaving a newer debounce in
-            // place.
-            Interlocked.CompareExchange(ref languageRefreshDebounce, null, debounce);
-            debounce.Dispose();
+            // place. A token already taken from the field was cancelled and disposed by its taker.
+            if (Interlocked.CompareExchange(ref languageRefreshDebounce, null, debounce) == debounce)
+            {
+                debounce.Dispose();
+            }
         }
     }
 

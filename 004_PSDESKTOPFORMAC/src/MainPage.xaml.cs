@@ -267,13 +267,7 @@ public partial class MainPage : ContentPage
         // Exchange takes the pending source atomically, because a watcher thread may be replacing
         // it at the same moment.
         var debounce = Interlocked.Exchange(ref licenseRefreshDebounce, null);
-        try
-        {
-            debounce?.Cancel();
-        }
-        catch (ObjectDisposedException)
-        {
-        }
+        debounce?.Cancel();
         debounce?.Dispose();
         isLicenseMonitoringActive = false;
     }
@@ -297,14 +291,7 @@ public partial class MainPage : ContentPage
     {
         var source = new CancellationTokenSource();
         var previous = Interlocked.Exchange(ref licenseRefreshDebounce, source);
-        try
-        {
-            previous?.Cancel();
-        }
-        catch (ObjectDisposedException)
-        {
-            // Its refresh has just finished and disposed it, so there is nothing left to cancel.
-        }
+        previous?.Cancel();
         previous?.Dispose();
         _ = RefreshLicenseAfterDelayAsync(source);
     }
@@ -312,7 +299,8 @@ public partial class MainPage : ContentPage
     /// <summary>
     /// Waits for the debounce period and then refreshes; cancellation during the wait ends up in
     /// the empty catch. The finally clears the shared field only if it still holds this source, so
-    /// a newer pending refresh is never dropped.
+    /// a newer pending refresh is never dropped, and disposes it only then: a source already taken
+    /// from the field is cancelled and disposed by whoever took it.
     /// </summary>
     private async Task RefreshLicenseAfterDelayAsync(CancellationTokenSource debounce)
     {
@@ -332,8 +320,10 @@ public partial class MainPage : ContentPage
         }
         finally
         {
-            Interlocked.CompareExchange(ref licenseRefreshDebounce, null, debounce);
-            debounce.Dispose();
+            if (Interlocked.CompareExchange(ref licenseRefreshDebounce, null, debounce) == debounce)
+            {
+                debounce.Dispose();
+            }
         }
     }
 

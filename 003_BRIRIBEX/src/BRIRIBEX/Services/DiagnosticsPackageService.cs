@@ -63,6 +63,12 @@ public sealed class DiagnosticsPackageService
         "/Applications/RalriNex";
 
     /// <summary>
+    /// Name of the generated installation and licence summary in Registry; a collected system file
+    /// of the same name is stored under Registry/System instead.
+    /// </summary>
+    private const string SummaryFileName = "RalriNex.txt";
+
+    /// <summary>
     /// Per-run state set by PrepareTempDirectory and read by every collection step through the
     /// package path properties; each CreatePackageAsync call replaces both values, so calls on one
     /// instance must not overlap.
@@ -371,7 +377,7 @@ public sealed class DiagnosticsPackageService
                     : Path.GetFileName(source);
                 // The summary written before this keeps its name; a system file of that name goes
                 // into System beside it.
-                if (destinationName.Equals("RalriNex.txt", StringComparison.OrdinalIgnoreCase))
+                if (destinationName.Equals(SummaryFileName, StringComparison.OrdinalIgnoreCase))
                 {
                     destinationName = Path.Combine("System", destinationName);
                 }
@@ -435,7 +441,7 @@ public sealed class DiagnosticsPackageService
             }
         }
 
-        string outputPath = Path.Combine(PackageRegistryDirectory, "RalriNex.txt");
+        string outputPath = Path.Combine(PackageRegistryDirectory, SummaryFileName);
         // Created here because this can be the first write into Registry during the run.
         Directory.CreateDirectory(PackageRegistryDirectory);
         await File.WriteAllTextAsync(outputPath, builder.ToString(), cancellationToken);

@@ -50,8 +50,8 @@ public sealed class TechInfoTests : IDisposable
         Assert.Equal("SupportButton: OTWÓRZ ZGŁOSZENIE", host.Text("SupportButton"));
 
         TestEnvironment.WriteSettings(new { Language = "en" });
-        Eventually(() => host.Text("SupportButton") == "SupportButton: OPEN A CASE");
-        Assert.Contains("PS TechInfo gathers what our technical support needs", host.Text("HelpView"));
+        Eventually(() => host.Text("HelpView")!.Contains("PS TechInfo gathers what our technical support needs"));
+        Assert.Equal("SupportButton: OPEN A CASE", host.Text("SupportButton"));
     }
 
     [Fact]

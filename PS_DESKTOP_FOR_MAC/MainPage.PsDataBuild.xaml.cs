@@ -23,7 +23,6 @@ public partial class MainPage : ContentPage
     /// Builds only the XAML tree; no data is loaded here, so labels stay at their markup values
     /// until RefreshFromWindowActivated runs LoadData.
     /// </summary>
-    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public MainPage()
     {
         this.InitializeComponent();
@@ -33,7 +32,6 @@ public partial class MainPage : ContentPage
     /// Public entry that fills the help overlay with the same texts ApplyLanguage writes and shows
     /// it on top of whatever is already visible.
     /// </summary>
-    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public void ShowHelp()
     {
         this.HelpTitleLabel.Text = "NEW political issues";
@@ -41,7 +39,6 @@ public partial class MainPage : ContentPage
         this.HelpOverlay.IsVisible = true;
     }
 
-    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     private void OnCloseHelpClicked(object? sender, EventArgs e)
     {
         this.HelpOverlay.IsVisible = false;
@@ -54,7 +51,6 @@ public partial class MainPage : ContentPage
     /// to install this app". Because ShowPanel runs last, SettingsCancelButton ends with the text
     /// ShowPanel gives it.
     /// </summary>
-    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     private void LoadData()
     {
         this._coreData = PsData.Load(AppLanguageSettings.LoadDocumentLanguage());
@@ -110,7 +106,6 @@ public partial class MainPage : ContentPage
         this.UpdateLanguageSelector();
     }
 
-    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     private void SyncEnhancedProceduresInBackground(string language)
     {
         _ = Task.Run(async () =>
@@ -129,7 +124,6 @@ public partial class MainPage : ContentPage
     /// Public hook for window activation. StartLicenseMonitoring first disposes any earlier
     /// watcher, so repeated activations keep exactly one watcher alive.
     /// </summary>
-    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public void RefreshFromWindowActivated()
     {
         this.LoadData();
@@ -140,7 +134,6 @@ public partial class MainPage : ContentPage
     /// Without a licence directory no watcher is created, so licence changes are picked up only on
     /// the next activation.
     /// </summary>
-    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     private void StartLicenseMonitoring()
     {
         this.StopLicenseMonitoring();
@@ -171,7 +164,6 @@ public partial class MainPage : ContentPage
     /// Safe to call repeatedly. Handlers are detached before disposal so no late event reaches the
     /// page, and the field is cleared to mark monitoring as off.
     /// </summary>
-    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public void StopLicenseMonitoring()
     {
         if (this._licenseDirectoryWatcher is null)
@@ -189,10 +181,8 @@ public partial class MainPage : ContentPage
     /// <summary>
     /// The changed file's name is ignored; any event triggers the same full reload.
     /// </summary>
-    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     private void OnLicenseFileChanged(object? sender, FileSystemEventArgs e) => this.QueueLicenseRefresh();
 
-    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     private void OnLicenseFileRenamed(object? sender, RenamedEventArgs e) => this.QueueLicenseRefresh();
 
     /// <summary>
@@ -200,7 +190,6 @@ public partial class MainPage : ContentPage
     /// so the work is posted to the page's dispatcher. One save can raise several events, and each
     /// queues its own full reload.
     /// </summary>
-    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     private void QueueLicenseRefresh()
     {
         this.Dispatcher.Dispatch(() => this.LoadData());
@@ -211,7 +200,6 @@ public partial class MainPage : ContentPage
     /// "PL", ignoring case, selects Polish; null, "EN" or anything else gives English. Only some
     /// buttons and the product HTML are localized.
     /// </summary>
-    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     private void ApplyLanguage()
     {
         bool isPolish = string.Equals(AppLanguageSettings.CurrentLanguage, "PL", StringComparison.OrdinalIgnoreCase);
@@ -254,7 +242,6 @@ public partial class MainPage : ContentPage
     /// ActivatorPanel and ImagoLauncherPanel are hidden for every panel. For example,
     /// ShowPanel(Message) leaves only MessageOverlay visible.
     /// </summary>
-    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     private void ShowPanel(DesktopPanel panel)
     {
         this.HelpOverlay.IsVisible = false;
@@ -270,7 +257,6 @@ public partial class MainPage : ContentPage
         this.ImagoLauncherPanel.IsVisible = false;
     }
 
-    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     private void OnShowImagoClicked(object? sender, TappedEventArgs e)
     {
         this.OpenImagoFromProcedures();
@@ -280,7 +266,6 @@ public partial class MainPage : ContentPage
     /// Evaluates the licence again instead of reusing LoadData's result, so the overlay reflects
     /// the licence files as they are now. It shows the overlay without hiding the others.
     /// </summary>
-    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     private void OnShowActivatorClicked(object? sender, TappedEventArgs e)
     {
         DesktopLicenseState licenseState = DesktopLicenseStateService.Evaluate();
@@ -295,7 +280,6 @@ public partial class MainPage : ContentPage
         this.ActivatorInfoOverlay.IsVisible = true;
     }
 
-    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     private void OnShowClementineClicked(object? sender, TappedEventArgs e)
     {
         // ShowPanel hides the other overlays first; ShowMessageOverlay then fills in the texts of
@@ -304,34 +288,29 @@ public partial class MainPage : ContentPage
         this.ShowMessageOverlay("Clementine", "Clementine generation is nt yet implemented in the macOS desktop VM.");
     }
 
-    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     private void OnShowQuaestioClicked(object? sender, TappedEventArgs e)
     {
         this.ShowPanel(DesktopPanel.Message);
         this.ShowMessageOverlay("Quaestio", "Quaestio generation is nt yet implemented in the macOS desktop VM.");
     }
 
-    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     private void OnOpenStatisticsClicked(object? sender, EventArgs e)
     {
         this.ShowPanel(DesktopPanel.Message);
         this.ShowMessageOverlay("Manage Server Storage", "The legacy Windows statistics surface was removed here because it opened the mobile statistics page inside a desktop WebView.");
     }
 
-    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     private void OnOpenManualClicked(object? sender, EventArgs e)
     {
         this.ShowMoreDocument("How-to-use_Imago_for_Agents.md", "How to use Imago");
     }
 
-    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     private void OnOpenTutorialClicked(object? sender, EventArgs e)
     {
         // Calls no ShowPanel, so the message appears over whatever panels are open.
         this.ShowMessageOverlay("Tutorial coming soon", "Tutorial is not yet available.");
     }
 
-    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     private void OnOpenSelectedProductMoreClicked(object? sender, EventArgs e)
     {
         this.ShowMoreDocument("Explanation_Imago.md", "Explanation - Imago, Manducare & Clementine");
@@ -341,7 +320,6 @@ public partial class MainPage : ContentPage
     /// Opens the settings overlay with its settings button hidden, the same layout ShowPanel uses
     /// for Consists, except that the Cancel text is left unchanged.
     /// </summary>
-    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     private void OnShowImagoInfoClicked(object? sender, EventArgs e)
     {
         this.ProductInfoPanel.IsVisible = false;
@@ -350,7 +328,6 @@ public partial class MainPage : ContentPage
         this.ImagoSettingsButton.IsVisible = false;
     }
 
-    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     private void OnCloseImagoInfoClicked(object? sender, EventArgs e)
     {
         // Clears the stored source text and title along with hiding the overlays.
@@ -362,7 +339,6 @@ public partial class MainPage : ContentPage
         this.ShowPanel(this.GetDefaultPanel());
     }
 
-    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     private void OnOpenSettingsClicked(object? sender, EventArgs e)
     {
         this.ImagoInfoOverlay.IsVisible = false;
@@ -374,19 +350,16 @@ public partial class MainPage : ContentPage
     /// <summary>
     /// Save and Cancel behave alike here: both only hide the settings overlay.
     /// </summary>
-    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     private void OnSaveSettingsClicked(object? sender, EventArgs e)
     {
         this.SettingsOverlay.IsVisible = false;
     }
 
-    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     private void OnCancelSettingsClicked(object? sender, EventArgs e)
     {
         this.SettingsOverlay.IsVisible = false;
     }
 
-    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     private void OnShowSettingsHelpClicked(object? sender, EventArgs e)
     {
         this.OpenSettingsHelp();
@@ -396,7 +369,6 @@ public partial class MainPage : ContentPage
     /// Clears the stored activator texts, hides the overlays, then lets ShowPanel choose what
     /// remains visible from the default panel.
     /// </summary>
-    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     private void OnCloseSettingsHelpClicked(object? sender, EventArgs e)
     {
         this.ActivatorInformationText = string.Empty;
@@ -411,7 +383,6 @@ public partial class MainPage : ContentPage
     /// Sets only texts and visibility; callers that need other overlays hidden call ShowPanel
     /// first.
     /// </summary>
-    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     private void ShowMessageOverlay(string title, string message)
     {
         this.MessageTitleLabel.Text = title;
@@ -422,28 +393,24 @@ public partial class MainPage : ContentPage
     /// <summary>
     /// Replaces the body text LoadData set, so the next LoadData restores the default message.
     /// </summary>
-    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     private void ShowLicenseRequiredOverlay(string message)
     {
         this.LicenseRequiredBodyLabel.Text = message;
         this.LicenseRequiredOverlay.IsVisible = true;
     }
 
-    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     private void OnCloseMessageClicked(object? sender, EventArgs e)
     {
         this.MessageOverlay.IsVisible = false;
         this.ShowPanel(this.GetDefaultPanel());
     }
 
-    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     private void OnCancelLicenseRequiredClicked(object? sender, EventArgs e)
     {
         this.LicenseRequiredOverlay.IsVisible = false;
         this.ShowPanel(this.GetDefaultPanel());
     }
 
-    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     private void OnOpenActivatorFromLicenseRequiredClicked(object? sender, EventArgs e)
     {
         // The overlay is hidden before the activator window opens.
@@ -455,7 +422,6 @@ public partial class MainPage : ContentPage
     /// Ignored while the language is locked. While the dropdown is open, the selector gets a light
     /// green background.
     /// </summary>
-    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     private void OnToggleLanguageDropdownTapped(object? sender, TappedEventArgs e)
     {
         if (this.IsDocumentLanguageLocked)
@@ -467,13 +433,11 @@ public partial class MainPage : ContentPage
             : Colors.Transparent;
     }
 
-    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     private void OnEnglishLanguageTapped(object? sender, TappedEventArgs e)
     {
         this.SelectSolutionLanguage("EN");
     }
 
-    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     private void OnPolishLanguageTapped(object? sender, TappedEventArgs e)
     {
         this.SelectSolutionLanguage("PL");
@@ -484,7 +448,6 @@ public partial class MainPage : ContentPage
     /// PsData. _coreData texts such as ConsistsYText therefore stay in the language they were
     /// loaded in until the next LoadData. Finally it closes the dropdown and clears its highlight.
     /// </summary>
-    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     private void SelectSolutionLanguage(string language)
     {
         if (this.IsDocumentLanguageLocked && !string.Equals(AppLanguageSettings.CurrentLanguage, language, StringComparison.OrdinalIgnoreCase))
@@ -502,7 +465,6 @@ public partial class MainPage : ContentPage
         this.SolutionLanguageSelector.BackgroundColor = Colors.Transparent;
     }
 
-    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     private void UpdateLanguageSelector()
     {
         // A blank or null language counts as EN. For example, "pl" highlights PL, while "" or "DE"
@@ -521,7 +483,6 @@ public partial class MainPage : ContentPage
     /// Localizes the settings title and buttons. ApplyLanguage, when run afterwards, overwrites the
     /// title with its English text.
     /// </summary>
-    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     private void ApplySettingsLanguage()
     {
         bool isPolish = string.Equals(AppLanguageSettings.CurrentLanguage, "PL", StringComparison.OrdinalIgnoreCase);
@@ -531,13 +492,11 @@ public partial class MainPage : ContentPage
         this.SettingsCancelButton.Text = isPolish ? "Anuluj" : "Cancel";
     }
 
-    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     private void OnOpenActivatorClicked(object? sender, EventArgs e)
     {
         this.OpenActivatorWindow();
     }
 
-    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     private void OnShowActivatorInfoClicked(object? sender, EventArgs e)
     {
         // Hides the product and settings views so the activator info overlay is the panel left on
@@ -547,7 +506,6 @@ public partial class MainPage : ContentPage
         this.ActivatorInfoOverlay.IsVisible = true;
     }
 
-    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     private void OnCloseActivatorInfoClicked(object? sender, EventArgs e)
     {
         this.ActivatorInfoOverlay.IsVisible = false;
@@ -561,7 +519,6 @@ public partial class MainPage : ContentPage
     /// UseShellExecute makes the operating system open the file with its default application, and
     /// any exception from Process.Start is shown as an error message instead of propagating.
     /// </summary>
-    [global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     private void OnOpenTechInfoClicked(object? sender, EventArgs e)
     {
         string? path = ReadMeService.ResolveVersionNotesPath();

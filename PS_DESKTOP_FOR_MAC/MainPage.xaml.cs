@@ -654,12 +654,12 @@ public partial class MainPage : ContentPage
     private void OnShowImagoInfoClicked(object? sender, EventArgs e)
     {
         var installed = new InstallationStore().Load();
-        var imagoBundle = installed.Solutions.FirstOrDefault(item => item.Name.Equals("PS Imago Pro", StringComparison.OrdinalIgnoreCase));
-        var statistics = imagoBundle?.Components.FirstOrDefault(item => item.Name.Equals("IBM SPSS Statistics", StringComparison.OrdinalIgnoreCase));
+        var imagoSolution = installed.Solutions.FirstOrDefault(item => item.Name.Equals("PS Imago Pro", StringComparison.OrdinalIgnoreCase));
+        var statistics = imagoSolution?.Components.FirstOrDefault(item => item.Name.Equals("IBM SPSS Statistics", StringComparison.OrdinalIgnoreCase));
 
         ImagoInfoTitleLabel.Text = Text("ImagoInfoTitle");
         ImagoInfoConsistsLabel.Text = Text("ImagoInfoConsists");
-        ImagoInfoProductLabel.Text = $"PS IMAGO PRO {FormatAboutVersion(imagoBundle?.Version, "11")}";
+        ImagoInfoProductLabel.Text = $"PS IMAGO PRO {FormatAboutVersion(imagoSolution?.Version, "11")}";
         ImagoInfoStatisticsLabel.Text = $"IBM SPSS Statistics {FormatAboutVersion(statistics?.Version, "31", false)}";
         HelpOverlay.IsVisible = false;
         ActivatorInfoOverlay.IsVisible = false;

@@ -70,29 +70,29 @@ public sealed class MacActivationService
             return Text("NoInstalledProducts", language);
         }
 
-        var predictiveSolution = FormatSolutionName();
+        var solutionName = FormatSolutionName();
         builder.AppendLine(Format(
             "ActiveLicensesFor",
             language,
-            predictiveSolution));
+            solutionName));
         builder.AppendLine("----------------------------------------------------------");
 
         // Whether the lservrc file exists in the activation directory is the only evidence used
         // for the configuration line; its contents are not read.
-        var lserverPath = Path.Combine(activationDirectory, "lservrc");
+        var lservrcPath = Path.Combine(activationDirectory, "lservrc");
         // Only the first license returned is reported.
-        var predictiveLicense = new LicenseService()
+        var ralriNexLicense = new LicenseService()
             .GetImagoLicenses()
             .FirstOrDefault();
-        var hasIbmConfiguration = File.Exists(lserverPath);
+        var hasIbmConfiguration = File.Exists(lservrcPath);
 
         // The null-safe comparison means that a missing license and one without a license file
         // both skip this line and both count toward the 'none found' case below.
-        if (predictiveLicense?.HasLicenseFile == true)
+        if (ralriNexLicense?.HasLicenseFile == true)
         {
             builder.AppendLine(
-                $"  {predictiveSolution}: "
-                + FormatLicenseStatus(predictiveLicense, language));
+                $"  {solutionName}: "
+                + FormatLicenseStatus(ralriNexLicense, language));
         }
 
         if (hasIbmConfiguration)
@@ -102,7 +102,7 @@ public sealed class MacActivationService
                 + Text("IbmLicenseFound", language));
         }
 
-        if (predictiveLicense?.HasLicenseFile != true && !hasIbmConfiguration)
+        if (ralriNexLicense?.HasLicenseFile != true && !hasIbmConfiguration)
         {
             builder.AppendLine(
                 $"  {Text("NoLicensesFound", language)}");
@@ -113,7 +113,7 @@ public sealed class MacActivationService
         await LogDetailedLicenseDiagnosticsAsync(
             statistics,
             activationDirectory,
-            predictiveLicense,
+            ralriNexLicense,
             cancellationToken);
 
         // Trim removes the final newline added by the last AppendLine.
@@ -129,7 +129,7 @@ public sealed class MacActivationService
     private async Task LogDetailedLicenseDiagnosticsAsync(
         string statisticsApp,
         string activationDirectory,
-        LicenseInfo predictiveLicense,
+        LicenseInfo ralriNexLicense,
         CancellationToken cancellationToken)
     {
         try
@@ -139,10 +139,10 @@ public sealed class MacActivationService
             builder.AppendLine($"Statistics app: {statisticsApp}");
             builder.AppendLine($"Activation directory: {activationDirectory}");
             builder.AppendLine(
-                $"RalriNex license source: {predictiveLicense?.Source}");
+                $"RalriNex license source: {ralriNexLicense?.Source}");
             builder.AppendLine(
                 $"RalriNex license status: "
-                + $"{predictiveLicense?.DisplayStatus}");
+                + $"{ralriNexLicense?.DisplayStatus}");
 
             var configurationPath = Path.Combine(activationDirectory, "lservrc");
             builder.AppendLine(
@@ -465,14 +465,14 @@ public sealed class MacActivationService
             }
 
             // In the output shown to the user, the decoded vendor code is replaced by the code's
-            // own predictiveCode, and the proxy password, which the tool received as an argument,
+            // own ralriNexCode, and the proxy password, which the tool received as an argument,
             // is masked.
             var substitutions = new List<(string Value, string Replacement)>();
-            var predictiveCode = decodedCode.CodeInformation?.RalriNexCode;
+            var ralriNexCode = decodedCode.CodeInformation?.RalriNexCode;
             if (!string.IsNullOrWhiteSpace(activationCode)
-                && !string.IsNullOrWhiteSpace(predictiveCode))
+                && !string.IsNullOrWhiteSpace(ralriNexCode))
             {
-                substitutions.Add((activationCode, predictiveCode));
+                substitutions.Add((activationCode, ralriNexCode));
             }
 
             if (!string.IsNullOrWhiteSpace(proxy.Password))
@@ -628,10 +628,10 @@ public sealed class MacActivationService
             licenseInformation = string.Empty;
         }
 
-        string userId;
+        string hardwareId;
         try
         {
-            userId = await GetHardwareIdAsync(language, cancellationToken);
+            hardwareId = await GetHardwareIdAsync(language, cancellationToken);
         }
         catch (Exception exception)
         {
@@ -639,7 +639,7 @@ public sealed class MacActivationService
                 "PS Activator",
                 "Could not gather locking code for transcript.",
                 exception);
-            userId = string.Empty;
+            hardwareId = string.Empty;
         }
 
         InstallationFile manifest;
@@ -670,7 +670,7 @@ public sealed class MacActivationService
 
         // Holds the locking code, or the localized 'unavailable' text that GetHardwareIdAsync
         // returns in its place.
-        transcript.AppendLine($"<UserID>   {userId}</UserID>");
+        transcript.AppendLine($"<UserID>   {hardwareId}</UserID>");
 
         transcript.AppendLine("<SolutionsList>");
         // One element per installed solution; a missing install date leaves that element empty.

@@ -220,9 +220,6 @@ public sealed class MacActivationService
             "PS Activator",
             "Resolving hardware id using echoid at: " + echoId);
 
-        // The same token also cancels the output reads inside RunProcessAsync, and any resulting
-        // exception is caught below like other failures.
-        CancellationToken processCancellationToken = cancellationToken;
         ProcessResult result;
         string[] lines;
         string hardwareId;
@@ -230,12 +227,13 @@ public sealed class MacActivationService
         try
         {
             // Sends one newline and then closes standard input, so a tool that waits for input can
-            // proceed; the limit is 15 seconds.
+            // proceed; the limit is 15 seconds. The token also cancels the output reads inside
+            // RunProcessAsync, and any resulting exception is caught below like other failures.
             result = await RunProcessAsync(
                        echoId,
                        Array.Empty<string>(),
                        Path.GetDirectoryName(echoId),
-                       processCancellationToken,
+                       cancellationToken,
                        TimeSpan.FromSeconds(15),
                        sendNewLineToStandardInput: true);
         }
@@ -1432,11 +1430,9 @@ public sealed class MacActivationService
             .Where(pair => !string.IsNullOrWhiteSpace(pair.Value))
             .DistinctBy(pair => pair.Value))
         {
-            var value = substitution.Value;
-            var replacement = substitution.Replacement;
             sanitized = sanitized.Replace(
-                value,
-                replacement,
+                substitution.Value,
+                substitution.Replacement,
                 StringComparison.Ordinal);
         }
 

@@ -20,7 +20,7 @@ public static class ApplicationLogService
     /// <summary>
     /// The logger handed to MAUI logging; a silent logger until Configure runs.
     /// </summary>
-    public static ILogger Logger => (ILogger?)configuredLogger ?? Serilog.Core.Logger.None;
+    public static ILogger Logger => configuredLogger ?? Serilog.Core.Logger.None;
 
     /// <summary>
     /// Replaces any earlier logger, so the last Configure of a process wins.

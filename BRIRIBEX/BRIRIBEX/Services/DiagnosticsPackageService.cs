@@ -1160,8 +1160,7 @@ public sealed class DiagnosticsPackageService
     {
         try
         {
-            IEnumerable<string> directories = Directory.EnumerateDirectories(path);
-            return directories;
+            return Directory.EnumerateDirectories(path);
         }
         catch
         {

@@ -1,11 +1,12 @@
 using System;
 using System.Collections.Generic;
+using BRIRIBEX.Services;
 
 namespace BRIRIBEX.Models
 {
     public sealed class InstallationFile
     {
-        public int SchemaVersion { get; set; } = 1;
+        public int SchemaVersion { get; set; } = InstallationContractValidator.CurrentSchemaVersion;
 
         public string Publisher { get; set; } = "RalriNex";
 
